@@ -35,13 +35,15 @@ namespace LanmeTro
             if (clip.Width <= 0 || clip.Height <= 0) return null;
             if (block < 1) block = 1;
 
-            // LockBits needs a rectangle inside the bitmap, which is why the clipped rectangle is
-            // used. Offsets below are relative to clip's origin.
-            BitmapData data = src.LockBits(clip, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            // The whole bitmap is locked: libgdiplus writes a locked sub-rectangle back at (0,0)
+            // on unlock, even read-only. Only clip's rows are copied out, so offsets below are
+            // relative to clip's origin.
+            BitmapData data = src.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             int st = data.Stride;
             byte[] buf = new byte[Math.Abs(st) * clip.Height];
             // The pixels are copied out so the lock is released before the averaging loops run.
-            Marshal.Copy(data.Scan0, buf, 0, buf.Length);
+            for (int y = 0; y < clip.Height; y++)
+                Marshal.Copy(new IntPtr(data.Scan0.ToInt64() + (long)(clip.Y + y) * st + clip.X * 4), buf, y * st, clip.Width * 4);
             src.UnlockBits(data);
 
             for (int by = 0; by < clip.Height; by += block)

@@ -818,4 +818,11 @@ namespace LanmeTro
             base.Dispose(disposing);
         }
     }
+
+    /// <summary>One undo step: the image and the marks over it.</summary>
+    internal class DocState
+    {
+        public Bitmap Base;
+        public List<Shape> Shapes;
+    }
 }

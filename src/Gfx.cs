@@ -88,6 +88,13 @@ namespace LanmeTro
         }
     }
 
+    /// <summary>The program's own colours.</summary>
+    internal static class Brand
+    {
+        /// <summary>A light teal beside the selection's teal (20, 148, 136).</summary>
+        public static readonly Color TealLight = Color.FromArgb(77, 208, 196);
+    }
+
     /// <summary>One mark drawn over the screenshot.</summary>
     internal abstract class Shape
     {

@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 
 namespace LanmeTro {
     internal enum CaptureMode { Region, Window, Full }
@@ -11,4 +13,11 @@ namespace LanmeTro {
     internal struct POINT { public int X, Y; }
     internal struct MINMAXINFO { public POINT ptReserved, ptMaxSize, ptMaxPosition, ptMinTrackSize, ptMaxTrackSize; }
     internal struct RECT { public int Left, Top, Right, Bottom; }
+
+    internal static class ScreenGrab {
+        /// <summary>A new bitmap holding exactly that rectangle of the source.</summary>
+        public static Bitmap Cut(Bitmap src, Rectangle r) {
+            return src.Clone(r, PixelFormat.Format32bppArgb);
+        }
+    }
 }

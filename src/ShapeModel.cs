@@ -90,7 +90,7 @@ namespace LanmeTro
                 RectangleF b = R;
                 // An outline stroke is centred on R, so half the pen width lies outside it.
                 // Highlight and blur fill only R.
-                if (Kind == RectKind.Rect || Kind == RectKind.Ellipse)
+                if (Kind == RectKind.Box || Kind == RectKind.Ellipse)
                     b.Inflate(Width * 0.5f, Width * 0.5f);
                 return b;
             }
@@ -101,7 +101,7 @@ namespace LanmeTro
             // Filled kinds are hit anywhere inside. Outlines are hit only near the stroke.
             if (Kind == RectKind.Highlight || Kind == RectKind.Blur) return R.Contains(p);
             float tt = tol + Width * 0.5f;
-            if (Kind == RectKind.Rect)
+            if (Kind == RectKind.Box)
             {
                 RectangleF outer = R; outer.Inflate(tt, tt);
                 if (!outer.Contains(p)) return false;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Forms;
 
 namespace LanmeTro
 {
@@ -10,6 +11,9 @@ namespace LanmeTro
         {
             // --selftest runs the checks and exits with their result.
             if (args.Length > 0 && args[0] == "--selftest") return SelfTest.Run();
+            // With no argument, the whole desktop is captured and opened in the editor.
+            Application.EnableVisualStyles();
+            Application.Run(new EditorForm(new Canvas(ScreenGrab.Full())));
             return 0;
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Windows.Forms;
 
 namespace LanmeTro {
     /// <summary>
@@ -63,6 +64,8 @@ namespace LanmeTro {
                 TestHistory();
                 TestSteps();
                 TestFlatten();
+                TestCapture();
+                TestEditor();
             } catch (Exception ex) {
                 failed++;
                 o.WriteLine("FAIL  unexpected exception: " + ex);
@@ -380,6 +383,219 @@ namespace LanmeTro {
             // Other shapes do not count
             shapes.Add(new TextShape());
             Check("steps: other shapes do not count", Steps.Next(shapes) == 3, null);
+        }
+
+        static void TestCapture() {
+            var shot = ScreenGrab.Full();
+            Check("capture: the whole virtual desktop", shot.Size == SystemInformation.VirtualScreen.Size, shot.Size.ToString());
+        }
+
+        /// <summary>A canvas whose mouse handlers the checks call, in view pixels.</summary>
+        class Probe : Canvas {
+            public Probe(Bitmap b) : base(b) { }
+            public void Drag(int x1, int y1, int x2, int y2) {
+                OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x1, y1, 0));
+                OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, x2, y2, 0));
+                OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x2, y2, 0));
+            }
+        }
+
+        /// <summary>
+        /// The editor on a 400x300 checkerboard in a smaller window at 100%, so view and image
+        /// pixels are the same.
+        /// </summary>
+        static EditorForm Editor(out Probe c) {
+            var img = new Bitmap(400, 300, PixelFormat.Format32bppArgb);
+            for (int y = 0; y < 300; y++)
+                for (int x = 0; x < 400; x++)
+                    img.SetPixel(x, y, (x + y) % 2 == 0 ? Color.Black : Color.White);
+            var f = new EditorForm(c = new Probe(img));
+            f.Show();
+            f.WindowState = FormWindowState.Normal;
+            f.ClientSize = new Size(300, 240);
+            c.ActualSize();
+            Application.DoEvents();
+            return f;
+        }
+
+        static void Close(EditorForm f, Probe c) { c.Dirty = false; f.Close(); }
+
+        /// <summary>The tool strip item with this text, or the one a given number of places after it.</summary>
+        static ToolStripItem Item(EditorForm f, string text, int after = 0) {
+            foreach (Control ctl in f.Controls) {
+                var ts = ctl as ToolStrip;
+                if (ts == null) continue;
+                for (int i = 0; i < ts.Items.Count; i++)
+                    if (ts.Items[i].Text == text) return ts.Items[i + after];
+            }
+            return null;
+        }
+
+        static void Click(EditorForm f, string text) { Item(f, text).PerformClick(); }
+
+        /// <summary>A key as the message loop hands it to the focused control.</summary>
+        static void Key(Control c, Keys k) {
+            var m = Message.Create(c.Handle, 0x100, (IntPtr)(int)k, IntPtr.Zero);
+            c.PreProcessMessage(ref m);
+        }
+
+        /// <summary>
+        /// Enter in the open text box. Key events come only from the window system, so its
+        /// protected handler is called as a keystroke would call it.
+        /// </summary>
+        static void Enter(Canvas c) {
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(c.Controls[0], new object[] { new KeyEventArgs(Keys.Enter) });
+        }
+
+        /// <summary>Pixels of the image with its marks, row by row.</summary>
+        static int[] Flat(Canvas c) {
+            using (var b = c.Flatten()) return Pixels(b);
+        }
+
+        static int[] Pixels(Bitmap b) {
+            var d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            var px = new int[b.Width * b.Height];
+            for (int y = 0; y < b.Height; y++)
+                System.Runtime.InteropServices.Marshal.Copy(new IntPtr(d.Scan0.ToInt64() + (long)y * d.Stride), px, y * b.Width, b.Width);
+            b.UnlockBits(d);
+            return px;
+        }
+
+        /// <summary>True when the canvas shows exactly these marks over its image.</summary>
+        static bool Same(Canvas c, List<Shape> marks) {
+            using (var want = Renderer.Flatten(c.Image, marks))
+                return Diff(Pixels(want), Flat(c), Rectangle.Empty, false) == 0;
+        }
+
+        /// <summary>How many pixels differ inside r, and how many outside it, in a 400-wide image.</summary>
+        static int Diff(int[] a, int[] b, Rectangle r, bool inside) {
+            int n = 0;
+            for (int i = 0; i < a.Length; i++)
+                if (a[i] != b[i] && r.Contains(i % 400, i / 400) == inside) n++;
+            return n;
+        }
+
+        static void TestEditor() {
+            Probe c;
+            var f = Editor(out c);
+            var start = Flat(c);
+
+            // A drag shorter than the minimum adds nothing
+            c.Drag(10, 10, 11, 11);
+            Check("editor: a too-small drag adds no mark", !c.CanUndo && !c.Dirty && !Item(f, "Undo").Enabled, null);
+
+            // Each drawing tool's button, then a drag in its own cell, marks that cell
+            string[] tools = { "Arrow", "Line", "Box", "Ellipse", "Highlight", "Blur" };
+            var missing = "";
+            for (int i = 0; i < tools.Length; i++) {
+                Click(f, tools[i]);
+                var before = Flat(c);
+                var cell = new Rectangle(20 + (i % 3) * 90, 20 + (i / 3) * 90, 60, 50);
+                c.Drag(cell.X, cell.Y, cell.Right, cell.Bottom);
+                if (!((ToolStripButton)Item(f, tools[i])).Checked || c.Tool.ToString() != tools[i] ||
+                    Diff(before, Flat(c), cell, true) < 50) missing += tools[i] + " ";
+            }
+            Check("editor: each drawing tool adds its mark", missing == "", missing);
+
+            // Undo and Redo through their buttons
+            var all = Flat(c);
+            Click(f, "Undo");
+            bool undone = Diff(all, Flat(c), new Rectangle(200, 110, 60, 50), true) > 0 && Item(f, "Redo").Enabled;
+            Click(f, "Redo");
+            Check("editor: Undo removes the last mark and Redo brings it back",
+                undone && Diff(all, Flat(c), Rectangle.Empty, false) == 0 && !Item(f, "Redo").Enabled, null);
+            Close(f, c);
+
+            // Text: a click opens a box; typed text and Enter commit a mark, an empty box adds none
+            f = Editor(out c);
+            Click(f, "Text");
+            c.Drag(30, 30, 30, 30);
+            Enter(c);
+            bool empty = !c.IsEditingText && !c.CanUndo;
+            c.Drag(30, 30, 30, 30);
+            bool open = c.IsEditingText;
+            c.Controls[0].Text = "Hi";
+            Enter(c);
+            Check("editor: Text click, typing and Enter commit a mark; an empty box adds none",
+                empty && open && !c.IsEditingText && c.CanUndo && Diff(start, Flat(c), new Rectangle(30, 30, 30, 30), true) > 20, null);
+            Close(f, c);
+
+            // Steps number themselves 1, 2, 3
+            f = Editor(out c);
+            Click(f, "Step");
+            var steps = new List<Shape>();
+            for (int i = 1; i <= 3; i++) {
+                c.Drag(50 * i, 50, 50 * i, 50);
+                steps.Add(new StepShape { Color = c.DrawColor, Center = new PointF(50 * i, 50), Radius = 24 * 0.65f, Number = i });
+            }
+            Check("editor: Step clicks number 1, 2, 3", Same(c, steps), null);
+            Close(f, c);
+
+            // Select and drag moves a mark; the Delete key removes it
+            f = Editor(out c);
+            Click(f, "Box");
+            c.Drag(40, 40, 100, 90);
+            Click(f, "Select");
+            c.Drag(40, 60, 80, 100);
+            bool moved = Same(c, new List<Shape> { new RectShape { Kind = RectKind.Box, Color = c.DrawColor, R = new RectangleF(80, 80, 60, 50) } });
+            Key(c, Keys.Delete);
+            Check("editor: Select drags a mark and Delete removes it", moved && Same(c, new List<Shape>()) && c.CanUndo, null);
+            Close(f, c);
+
+            // Colour, width and size change the selected mark; Undo restores each
+            f = Editor(out c);
+            var red = c.DrawColor;
+            Click(f, "Box");
+            c.Drag(40, 40, 100, 90);
+            Click(f, "Step");
+            c.Drag(200, 60, 200, 60);
+            var marked = Flat(c);
+            Click(f, "Select");
+            c.Drag(40, 60, 40, 60);
+            c.DrawColor = Color.Blue;
+            ((ToolStripComboBox)Item(f, "Width", 1)).SelectedItem = 12f;
+            c.Drag(200, 60, 200, 60);
+            ((ToolStripComboBox)Item(f, "Size", 1)).SelectedItem = 48f;
+            bool styled = Same(c, new List<Shape> {
+                new RectShape { Kind = RectKind.Box, Color = Color.Blue, Width = 12, R = new RectangleF(40, 40, 60, 50) },
+                new StepShape { Color = red, Center = new PointF(200, 60), Radius = 48 * 0.65f } });
+            for (int i = 0; i < 3; i++) Click(f, "Undo");
+            Check("editor: colour, width and size change the selected mark, Undo restores it",
+                styled && Diff(marked, Flat(c), Rectangle.Empty, false) == 0, null);
+            Close(f, c);
+
+            // A crop drag: Esc cancels it, Enter cuts the image and the marks follow
+            f = Editor(out c);
+            Click(f, "Box");
+            c.Drag(100, 100, 160, 140);
+            Click(f, "Crop");
+            c.Drag(50, 50, 250, 200);
+            Key(c, Keys.Escape);
+            bool kept = !c.HasPendingCrop && c.Image.Size == new Size(400, 300);
+            c.Drag(50, 50, 250, 200);
+            Key(c, Keys.Enter);
+            Check("editor: Esc cancels a crop, Enter cuts the image and shifts the marks",
+                kept && c.Image.Size == new Size(200, 150) &&
+                Same(c, new List<Shape> { new RectShape { Kind = RectKind.Box, Color = red, R = new RectangleF(50, 50, 60, 40) } }), null);
+            Close(f, c);
+
+            // A blur, saved: the PNG is the flattened image, and only the blur's rectangle changed
+            f = Editor(out c);
+            Click(f, "Blur");
+            c.Drag(100, 80, 220, 160);
+            string path = Path.Combine(Path.GetTempPath(), "lanmetro-selftest.png");
+            bool dirty = c.Dirty;
+            f.Save(path);
+            int[] saved;
+            using (var png = new Bitmap(path)) saved = Pixels(png);
+            File.Delete(path);
+            var blurred = new Rectangle(100, 80, 120, 80);
+            Check("editor: a saved blur changes only its rectangle",
+                Diff(start, saved, blurred, false) == 0 && Diff(start, saved, blurred, true) > 1000, null);
+            Check("editor: Save writes the flattened image as PNG and clears Dirty",
+                dirty && !c.Dirty && Diff(Flat(c), saved, Rectangle.Empty, false) == 0, null);
+            Close(f, c);
         }
     }
 }

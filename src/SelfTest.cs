@@ -578,6 +578,10 @@ namespace LanmeTro {
             Check("editor: Esc cancels a crop, Enter cuts the image and shifts the marks",
                 kept && c.Image.Size == new Size(200, 150) &&
                 Same(c, new List<Shape> { new RectShape { Kind = RectKind.Box, Color = red, R = new RectangleF(50, 50, 60, 40) } }), null);
+            Click(f, "Undo");
+            Check("editor: Undo of a crop brings back the whole image and the marks' places",
+                c.Image.Size == new Size(400, 300) &&
+                Same(c, new List<Shape> { new RectShape { Kind = RectKind.Box, Color = red, R = new RectangleF(100, 100, 60, 40) } }), null);
             Close(f, c);
 
             // A blur, saved: the PNG is the flattened image, and only the blur's rectangle changed

@@ -468,7 +468,7 @@ namespace LanmeTro {
                 return Diff(Pixels(want), Flat(c), Rectangle.Empty, false) == 0;
         }
 
-        /// <summary>How many pixels differ inside r, and how many outside it, in a 400-wide image.</summary>
+        /// <summary>How many pixels differ inside r, or outside it when inside is false, in a 400-wide image.</summary>
         static int Diff(int[] a, int[] b, Rectangle r, bool inside) {
             int n = 0;
             for (int i = 0; i < a.Length; i++)

@@ -34,6 +34,7 @@ namespace LanmeTro
         private bool cropDragging;
         public Rectangle PendingCrop = Rectangle.Empty;
         private PointF cropAnchor;
+        private Rectangle cropBefore;
 
         private TextBox tb;
         private TextShape editShape;
@@ -523,8 +524,12 @@ namespace LanmeTro
                 }
                 case ToolKind.Crop:
                 {
+                    // The second press of a double-click leaves the crop as the first click left it,
+                    // so the double-click can apply it.
+                    if (e.Clicks > 1) break;
                     cropDragging = true;
                     cropAnchor = p;
+                    cropBefore = PendingCrop;
                     PendingCrop = Rectangle.Empty;
                     Capture = true;
                     Changed();
@@ -621,9 +626,10 @@ namespace LanmeTro
             else if (cropDragging)
             {
                 cropDragging = false;
-                // A crop under 2 px on either side counts as a click and is cleared.
+                // A crop under 2 px on either side counts as a click. A click inside the pending
+                // crop keeps it; elsewhere the crop is cleared.
                 if (PendingCrop.Width < 2 || PendingCrop.Height < 2)
-                    PendingCrop = Rectangle.Empty;
+                    PendingCrop = cropBefore.Contains(Point.Truncate(cropAnchor)) ? cropBefore : Rectangle.Empty;
                 else
                     Say("Press Enter to apply the crop, Esc to cancel.");
                 Invalidate();

@@ -398,6 +398,13 @@ namespace LanmeTro {
                 OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, x2, y2, 0));
                 OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x2, y2, 0));
             }
+            public void DoubleClick(int x, int y) {
+                Drag(x, y, x, y);
+                var e = new MouseEventArgs(MouseButtons.Left, 2, x, y, 0);
+                OnMouseDown(e);
+                OnMouseDoubleClick(e);
+                OnMouseUp(e);
+            }
         }
 
         /// <summary>
@@ -582,6 +589,9 @@ namespace LanmeTro {
             Check("editor: Undo of a crop brings back the whole image and the marks' places",
                 c.Image.Size == new Size(400, 300) &&
                 Same(c, new List<Shape> { new RectShape { Kind = RectKind.Box, Color = red, R = new RectangleF(100, 100, 60, 40) } }), null);
+            c.Drag(50, 50, 250, 200);
+            c.DoubleClick(120, 120);
+            Check("editor: a double-click inside a dragged crop applies it", c.Image.Size == new Size(200, 150), c.Image.Size.ToString());
             Close(f, c);
 
             // A blur, saved: the PNG is the flattened image, and only the blur's rectangle changed

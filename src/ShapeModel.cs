@@ -43,6 +43,7 @@ namespace LanmeTro
                 {
                     // This is null when the rectangle lies wholly outside the image. The cache
                     // then stays null, so the next draw tries again.
+                    if (cache != null) cache.Dispose();
                     cache = Pixelate.Apply(src, ir, Pixelate.BlockFor(ir));
                     cacheRect = ir; cacheSrc = src;
                 }

@@ -45,7 +45,7 @@ namespace LanmeTro {
         static bool Near(Color c, Color want, int tol) =>
             Math.Abs(c.R - want.R) <= tol && Math.Abs(c.G - want.G) <= tol && Math.Abs(c.B - want.B) <= tol;
 
-        static string Hex(Color c) => c.R + "," + c.G + "," + c.B;
+        static string Rgb(Color c) => c.R + "," + c.G + "," + c.B;
 
         /// <summary>
         /// Returns 0 when every check passed and 1 otherwise, for use as a process exit code.
@@ -86,9 +86,9 @@ namespace LanmeTro {
             Render(b1, box);
             // A 4-pixel pen centred on the edge at x=20 spans about x=18 to x=22, so both 19 and
             // 20 must be red.
-            Check("box: left edge is red", Near(b1.GetPixel(19, 40), red, 8) && Near(b1.GetPixel(20, 40), red, 8), Hex(b1.GetPixel(19, 40)));
-            Check("box: top edge is red", Near(b1.GetPixel(50, 19), red, 8) && Near(b1.GetPixel(50, 20), red, 8), Hex(b1.GetPixel(50, 19)));
-            Check("box: inside stays white", Near(b1.GetPixel(50, 40), none, 0), Hex(b1.GetPixel(50, 40)));
+            Check("box: left edge is red", Near(b1.GetPixel(19, 40), red, 8) && Near(b1.GetPixel(20, 40), red, 8), Rgb(b1.GetPixel(19, 40)));
+            Check("box: top edge is red", Near(b1.GetPixel(50, 19), red, 8) && Near(b1.GetPixel(50, 20), red, 8), Rgb(b1.GetPixel(50, 19)));
+            Check("box: inside stays white", Near(b1.GetPixel(50, 40), none, 0), Rgb(b1.GetPixel(50, 40)));
             Check("box: outside stays white", Near(b1.GetPixel(5, 5), none, 0) && Near(b1.GetPixel(50, 70), none, 0), null);
 
             // Ellipse: the border is red, a corner of the box stays white
@@ -98,29 +98,29 @@ namespace LanmeTro {
             Render(b2, el);
             // Tolerance 30 allows for antialiasing on the curve, where the pixel is blended with
             // white.
-            Check("ellipse: top of the curve is red", Near(b2.GetPixel(50, 19), red, 30), Hex(b2.GetPixel(50, 19)));
+            Check("ellipse: top of the curve is red", Near(b2.GetPixel(50, 19), red, 30), Rgb(b2.GetPixel(50, 19)));
             // (21,21) is inside the bounding box but outside the curve, so it proves the shape is
             // not drawn as a box.
-            Check("ellipse: corner of its box stays white", Near(b2.GetPixel(21, 21), none, 0), Hex(b2.GetPixel(21, 21)));
+            Check("ellipse: corner of its box stays white", Near(b2.GetPixel(21, 21), none, 0), Rgb(b2.GetPixel(21, 21)));
             Check("ellipse: centre stays white", Near(b2.GetPixel(50, 40), none, 0), null);
 
             // Line: on the line it is red, off it stays white
             var b3 = White(100, 100);
             var line = new LineShape { Color = red, Width = 4, A = new PointF(10, 50), B = new PointF(90, 50) };
             Render(b3, line);
-            Check("line: mid-line is red", Near(b3.GetPixel(50, 49), red, 8) && Near(b3.GetPixel(50, 50), red, 8), Hex(b3.GetPixel(50, 49)));
+            Check("line: mid-line is red", Near(b3.GetPixel(50, 49), red, 8) && Near(b3.GetPixel(50, 50), red, 8), Rgb(b3.GetPixel(50, 49)));
             Check("line: off the line is white", Near(b3.GetPixel(50, 60), none, 0), null);
 
             // Arrow: the shaft is red, the head is wider than the shaft
             var b4 = White(100, 100);
             var ar = new LineShape { Color = red, Width = 4, Arrow = true, A = new PointF(10, 50), B = new PointF(90, 50) };
             Render(b4, ar);
-            Check("arrow: shaft is red", Near(b4.GetPixel(40, 50), red, 8), Hex(b4.GetPixel(40, 50)));
+            Check("arrow: shaft is red", Near(b4.GetPixel(40, 50), red, 8), Rgb(b4.GetPixel(40, 50)));
             // (75,55) is 5 pixels off the axis, beyond the shaft's half width of 2, so only a
             // wider head can colour it; (40,55) stays white.
             Check("arrow: head is wider than the shaft",
                 Near(b4.GetPixel(75, 55), red, 30) && Near(b4.GetPixel(40, 55), none, 0),
-                Hex(b4.GetPixel(75, 55)) + " / " + Hex(b4.GetPixel(40, 55)));
+                Rgb(b4.GetPixel(75, 55)) + " / " + Rgb(b4.GetPixel(40, 55)));
             Check("arrow: nothing past the tip", Near(b4.GetPixel(95, 50), none, 0), null);
 
             // Highlight: a translucent block, so it tints instead of covering
@@ -131,7 +131,7 @@ namespace LanmeTro {
             var hp = b5.GetPixel(30, 20);
             // The colour's blue is 53, so full cover would give about 53; any value between 60 and
             // 250 means it was blended with the white below.
-            Check("highlight: translucent over white", hp.B < 250 && hp.B > 60 && hp.R > 240, Hex(hp));
+            Check("highlight: translucent over white", hp.B < 250 && hp.B > 60 && hp.R > 240, Rgb(hp));
             Check("highlight: outside untouched", Near(b5.GetPixel(70, 20), none, 0), null);
 
             // Step: a filled circle with its number on it
@@ -140,7 +140,7 @@ namespace LanmeTro {
             var st = new StepShape { Color = blue, Center = new PointF(50, 50), Radius = 16, Number = 7 };
             Render(b6, st);
             // (62,50) is 12 from the centre, inside the 16-pixel radius.
-            Check("step: circle body is filled", Near(b6.GetPixel(62, 50), blue, 12), Hex(b6.GetPixel(62, 50)));
+            Check("step: circle body is filled", Near(b6.GetPixel(62, 50), blue, 12), Rgb(b6.GetPixel(62, 50)));
             // The region is about 12 by 16 pixels around the centre, where the number is drawn.
             Check("step: number is drawn in white", HasLight(b6, new Rectangle(44, 42, 12, 16)), null);
             Check("step: outside stays white", Near(b6.GetPixel(80, 50), none, 0), null);
@@ -196,26 +196,25 @@ namespace LanmeTro {
                     src.SetPixel(x, y, (x + y) % 2 == 0 ? Color.Black : Color.White);
 
             var rect = new Rectangle(10, 5, 30, 20);
-            // This local o hides the writer field; Check still writes through the field.
-            var o = Pixelate.Apply(src, rect, 10);
-            Check("pixelate: result is exactly the rectangle", o != null && o.Width == 30 && o.Height == 20, null);
+            var pixelated = Pixelate.Apply(src, rect, 10);
+            Check("pixelate: result is exactly the rectangle", pixelated != null && pixelated.Width == 30 && pixelated.Height == 20, null);
 
             // Every 10x10 block is a single colour
             bool blocksOk = true;
             // The 30 by 20 result splits into 3 by 2 blocks of 10 pixels.
             for (int by = 0; by < 20; by += 10)
                 for (int bx = 0; bx < 30; bx += 10) {
-                    var c0 = o.GetPixel(bx, by);
+                    var c0 = pixelated.GetPixel(bx, by);
                     for (int y = by; y < by + 10; y++)
                         for (int x = bx; x < bx + 10; x++)
-                            if (o.GetPixel(x, y) != c0) blocksOk = false;
+                            if (pixelated.GetPixel(x, y) != c0) blocksOk = false;
                 }
             Check("pixelate: each 10x10 block is one colour", blocksOk, null);
 
             // The block colour is the average of half black, half white
-            var avg = o.GetPixel(0, 0);
+            var avg = pixelated.GetPixel(0, 0);
             // Each block is half black and half white, so the average is about 127.
-            Check("pixelate: block colour is the average (mid grey)", avg.R >= 120 && avg.R <= 135, Hex(avg));
+            Check("pixelate: block colour is the average (mid grey)", avg.R >= 120 && avg.R <= 135, Rgb(avg));
 
             // Blur: pixels inside the rectangle change, outside do not
             var b = (Bitmap)src.Clone();
@@ -223,16 +222,14 @@ namespace LanmeTro {
             using (var g = Graphics.FromImage(b))
                 Renderer.DrawShapes(g, src, new List<Shape> { blur }, null);
             bool outside = true;
-            // The names are swapped: x runs down the 40 rows and y across the 60 columns, matching
-            // GetPixel(y, x).
-            for (int x = 0; x < 40; x++)
-                for (int y = 0; y < 60; y++) {
-                    bool inside = y >= 10 && y < 40 && x >= 5 && x < 25;
-                    if (!inside && b.GetPixel(y, x) != src.GetPixel(y, x)) outside = false;
+            for (int y = 0; y < 40; y++)
+                for (int x = 0; x < 60; x++) {
+                    bool inside = x >= 10 && x < 40 && y >= 5 && y < 25;
+                    if (!inside && b.GetPixel(x, y) != src.GetPixel(x, y)) outside = false;
                 }
             var px = b.GetPixel(20, 15);
             Check("pixelate: pixels outside the rectangle are untouched", outside, null);
-            Check("pixelate: pixels inside are replaced", px.R > 100 && px.R < 160 && px.R == px.G, Hex(px));
+            Check("pixelate: pixels inside are replaced", px.R > 100 && px.R < 160 && px.R == px.G, Rgb(px));
 
             // Running off the edge is clipped, not an error
             var clipped = Pixelate.Apply(src, new Rectangle(-20, -10, 50, 30), 8);
@@ -286,7 +283,7 @@ namespace LanmeTro {
             // the known-colour name, which GetPixel never sets.
             Check("crop: cut bitmap has the right size and content",
                 cut.Width == 100 && cut.Height == 60 && cut.GetPixel(5, 5) == Color.FromArgb(255, 255, 0, 0),
-                Hex(cut.GetPixel(5, 5)));
+                Rgb(cut.GetPixel(5, 5)));
         }
 
         static void TestCoords() {
@@ -320,7 +317,7 @@ namespace LanmeTro {
             var im = Coords.ViewToImage(new Point(130, 70), off, 0.5f);
             // (130-30)/0.5=200 and (70-20)/0.5=100.
             Check("coords: view to image at 50% zoom with an offset", im.X == 200 && im.Y == 100, im.ToString());
-            var im1 = Coords.ViewToImage(new Point(130, 70), new PointF(30, 20), 1f);
+            var im1 = Coords.ViewToImage(new Point(130, 70), off, 1f);
             Check("coords: view to image at 100%", im1.X == 100 && im1.Y == 50, null);
         }
 
@@ -354,11 +351,10 @@ namespace LanmeTro {
             var box = new RectShape { Kind = RectKind.Box, Color = Color.FromArgb(30, 136, 229), Width = 4,
                                       R = new RectangleF(20, 20, 60, 30) };
             shapes.Add(box);
-            // This local o hides the writer field; Check still writes through the field.
-            var o = Renderer.Flatten(bmp, shapes);
-            Check("flatten: same size as the capture", o.Width == 120 && o.Height == 80, null);
+            var flat = Renderer.Flatten(bmp, shapes);
+            Check("flatten: same size as the capture", flat.Width == 120 && flat.Height == 80, null);
             // (20,35) lies on the box's left edge, halfway down.
-            Check("flatten: shapes are drawn into the output", Near(o.GetPixel(20, 35), Color.FromArgb(30, 136, 229), 12), Hex(o.GetPixel(20, 35)));
+            Check("flatten: shapes are drawn into the output", Near(flat.GetPixel(20, 35), Color.FromArgb(30, 136, 229), 12), Rgb(flat.GetPixel(20, 35)));
             // Flatten returns a new bitmap and leaves the capture as it was.
             Check("flatten: original capture is not modified", Near(bmp.GetPixel(20, 35), Color.White, 0), null);
 

@@ -480,8 +480,7 @@ namespace LanmeTro
                 {
                     pending = Snapshot();
                     anchor = p;
-                    LineShape ls = new LineShape { Color = color, Width = thick, Arrow = (tool == ToolKind.Arrow), A = p, B = p };
-                    creating = ls;
+                    creating = new LineShape { Color = color, Width = thick, Arrow = (tool == ToolKind.Arrow), A = p, B = p };
                     // Capture keeps moves and the button-up coming when the pointer leaves the
                     // panel.
                     Capture = true;
@@ -494,14 +493,13 @@ namespace LanmeTro
                 {
                     pending = Snapshot();
                     anchor = p;
-                    RectShape rs = new RectShape
+                    creating = new RectShape
                     {
                         Color = color,
                         Width = thick,
                         Kind = tool == ToolKind.Box ? RectKind.Box : tool == ToolKind.Ellipse ? RectKind.Ellipse : tool == ToolKind.Highlight ? RectKind.Highlight : RectKind.Blur,
                         R = new RectangleF(p.X, p.Y, 0, 0)
                     };
-                    creating = rs;
                     Capture = true;
                     break;
                 }
@@ -509,8 +507,7 @@ namespace LanmeTro
                 {
                     // The step is added first, then recorded with the snapshot from before it.
                     DocState before = Snapshot();
-                    StepShape s = new StepShape { Color = color, Center = p, Radius = StepRadius(fontPx), Number = Steps.Next(shapes) };
-                    shapes.Add(s);
+                    shapes.Add(new StepShape { Color = color, Center = p, Radius = StepRadius(fontPx), Number = Steps.Next(shapes) });
                     RecordState(before);
                     Invalidate();
                     break;
@@ -518,8 +515,7 @@ namespace LanmeTro
                 case ToolKind.Text:
                 {
                     // A new text mark joins the list only when it is committed with some text.
-                    TextShape ts = new TextShape { Color = color, FontPx = fontPx, Pos = p };
-                    BeginText(ts, true);
+                    BeginText(new TextShape { Color = color, FontPx = fontPx, Pos = p }, true);
                     break;
                 }
                 case ToolKind.Crop:
@@ -626,9 +622,9 @@ namespace LanmeTro
             else if (cropDragging)
             {
                 cropDragging = false;
-                // A crop under 2 px on either side counts as a click. A click inside the pending
-                // crop keeps it; elsewhere the crop is cleared.
-                if (PendingCrop.Width < 2 || PendingCrop.Height < 2)
+                // A crop under CropMath.MinSize on either side counts as a click. A click inside
+                // the pending crop keeps it; elsewhere the crop is cleared.
+                if (PendingCrop.Width < CropMath.MinSize || PendingCrop.Height < CropMath.MinSize)
                     PendingCrop = cropBefore.Contains(Point.Truncate(cropAnchor)) ? cropBefore : Rectangle.Empty;
                 else
                     Say("Press Enter to apply the crop, Esc to cancel.");

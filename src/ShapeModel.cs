@@ -58,7 +58,7 @@ namespace LanmeTro
                     // instead of smoothing them. The previous modes are restored afterwards.
                     g.InterpolationMode = InterpolationMode.NearestNeighbor;
                     g.PixelOffsetMode = PixelOffsetMode.Half;
-                    g.DrawImage(cache, new Rectangle(clipped.X, clipped.Y, clipped.Width, clipped.Height));
+                    g.DrawImage(cache, clipped);
                     g.InterpolationMode = oldIm;
                     g.PixelOffsetMode = oldPom;
                 }

@@ -394,7 +394,7 @@ namespace LanmeTro {
                 OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, x2, y2, 0));
                 OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x2, y2, 0));
             }
-            public void DoubleClick(int x, int y) {
+            public void DoubleClickAt(int x, int y) {
                 Drag(x, y, x, y);
                 var e = new MouseEventArgs(MouseButtons.Left, 2, x, y, 0);
                 OnMouseDown(e);
@@ -586,7 +586,7 @@ namespace LanmeTro {
                 c.Image.Size == new Size(400, 300) &&
                 Same(c, new List<Shape> { new RectShape { Kind = RectKind.Box, Color = red, R = new RectangleF(100, 100, 60, 40) } }), null);
             c.Drag(50, 50, 250, 200);
-            c.DoubleClick(120, 120);
+            c.DoubleClickAt(120, 120);
             Check("editor: a double-click inside a dragged crop applies it", c.Image.Size == new Size(200, 150), c.Image.Size.ToString());
             Close(f, c);
 
